@@ -224,7 +224,7 @@ namespace CynoVik.Shard {
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52));
-            for (int i = 0; i < 6; i++) form.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
+            for (int i = 0; i < 6; i++) form.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));
             setupCard.Controls.Add(form, 0, 1);
 
             AddLabel(form, "Central backend", 0, 0);
@@ -255,7 +255,9 @@ namespace CynoVik.Shard {
             rootBox = Field(DetectProjectRoot());
             form.Controls.Add(rootBox, 1, 4);
             form.SetColumnSpan(rootBox, 2);
-            form.Controls.Add(Button("Browse", delegate { BrowseRoot(); }), 3, 4);
+            var browseButton = Button("Browse", delegate { BrowseRoot(); });
+            browseButton.Margin = new Padding(0, 0, 10, 0);
+            form.Controls.Add(browseButton, 3, 4);
 
             AddLabel(form, "Node runtime", 0, 5);
             nodePathBox = Field(DetectNodePath(DetectProjectRoot()));
@@ -1288,7 +1290,8 @@ namespace CynoVik.Shard {
         }
 
         private ShardUpdateResult DownloadShardUpdate(string currentVersion) {
-            string updateUrl = DefaultShardDownloadsBaseUrl;
+            string updateUrl = Environment.GetEnvironmentVariable("CYNOVIK_SHARD_DOWNLOADS_URL");
+            if (String.IsNullOrWhiteSpace(updateUrl)) updateUrl = DefaultShardDownloadsBaseUrl;
             string baseUrl = updateUrl.TrimEnd('/');
             string versionUrl = baseUrl + "/" + WindowsShardInstallerFileName + ".version";
             string latestVersion = DownloadText(versionUrl).Trim();
@@ -1854,7 +1857,8 @@ namespace CynoVik.Shard {
         private void FillPublicIpUrl() {
             try {
                 using (WebClient client = new WebClient()) {
-                    string ip = client.DownloadString("https://api.ipify.org").Trim();
+                    string ipService = Environment.GetEnvironmentVariable("CYNOVIK_PUBLIC_IP_URL");
+                    string ip = client.DownloadString(String.IsNullOrWhiteSpace(ipService) ? "https://api.ipify.org" : ipService).Trim();
                     publicUrlBox.Text = "http://" + ip + ":" + ParsePort();
                 }
             } catch (Exception ex) {

@@ -1,0 +1,1 @@
+export const SHARD_VERSION = "1.0.0";
