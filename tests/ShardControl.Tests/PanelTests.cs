@@ -20,7 +20,7 @@ namespace ShardControl.Tests {
         public void StartOpensThreeTabsWithSavedSettingsAndVersion() {
             string runtime = Runtime("2.3.4");
             string ini = "CentralUrl=http://central.test\nToken=secret\nPublicUrl=http://203.0.113.5:9000\nPort=9000\nProjectRoot=" + runtime + "\nNodePath=/opt/node/bin/node\n";
-            using (Panel panel = new Panel(ini)) {
+            using (ControlPanel panel = new ControlPanel(ini)) {
                 TabControl tabs = panel.Get<TabControl>("mainTabs");
                 Assert.Equal(new[] { "Shard Control", "Advanced API Integration", "Service Listener Keys" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.Equal(0, tabs.SelectedIndex);
@@ -37,7 +37,7 @@ namespace ShardControl.Tests {
         [Fact]
         public void SaveConfigurationWritesEverySettingAndDropsTheCentralUdpHost() {
             string saved;
-            using (Panel panel = new Panel()) {
+            using (ControlPanel panel = new ControlPanel()) {
                 panel.Set("centralUrlBox", "http://central.test/");
                 panel.Set("tokenBox", " secret ");
                 panel.Set("publicUrlBox", "http://203.0.113.5:9000");
@@ -54,7 +54,7 @@ namespace ShardControl.Tests {
                 "UdpVoiceUrl=http://203.0.113.5:9000", "Port=9000", "NodePath=/opt/node/bin/node",
                 "ProjectRoot=/srv/shard", "AutoInstallUpdatesWhenOffline=true" }, saved.Trim().Split('\n').Select(l => l.Trim()));
 
-            using (Panel panel = new Panel(saved.Replace("UdpVoiceUrl=http://203.0.113.5:9000", "UdpVoiceUrl=https://udp.central.example/"))) {
+            using (ControlPanel panel = new ControlPanel(saved.Replace("UdpVoiceUrl=http://203.0.113.5:9000", "UdpVoiceUrl=https://udp.central.example/"))) {
                 Assert.Equal("", panel.Text("udpVoiceUrlBox"));
                 Assert.Equal("secret", panel.Text("tokenBox"));
                 Assert.Equal("/srv/shard", panel.Text("rootBox"));
@@ -65,7 +65,7 @@ namespace ShardControl.Tests {
         [Fact]
         public void BrowseSetsTheRuntimeFolderAndItsVersion() {
             string runtime = Runtime("3.1.0");
-            using (Panel panel = new Panel()) {
+            using (ControlPanel panel = new ControlPanel()) {
                 Ui.WithDialogs(delegate(Form dialog) {
                     // Mono's folder tree loads a folder when it is expanded: open My Computer, then
                     // each folder on the way down to the runtime folder, select it and click OK.
@@ -95,14 +95,14 @@ namespace ShardControl.Tests {
             }
         }
 
-        private static void ClickPopout(Panel panel) {
+        private static void ClickPopout(ControlPanel panel) {
             TextBox popout = Ui.Find<TextBox>(panel.Form, "Popout");
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popout, new object[] { EventArgs.Empty });
         }
 
         [Fact]
         public void PopoutShowsTheLogSoFarThenEachNewLineInOneWindow() {
-            using (Panel panel = new Panel()) {
+            using (ControlPanel panel = new ControlPanel()) {
                 panel.Click("Save Configuration");
                 ClickPopout(panel);
                 Form window = Ui.OpenForms().Single(f => f.Text == "MivaTor Event Log");

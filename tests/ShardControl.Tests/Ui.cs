@@ -19,11 +19,11 @@ namespace ShardControl.Tests {
     /// The update channel and the public-IP service point at the given central stand-in, or at a
     /// closed loopback port.
     /// </summary>
-    internal sealed class Panel : IDisposable {
+    internal sealed class ControlPanel : IDisposable {
         public readonly string DataHome = Ui.TempFolder();
         public readonly ShardControlForm Form;
 
-        public Panel(string ini = null, Central central = null) {
+        public ControlPanel(string ini = null, Central central = null) {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             string baseUrl = central == null ? "http://127.0.0.1:1" : central.Url;
             Environment.SetEnvironmentVariable("CYNOVIK_SHARD_DOWNLOADS_URL", baseUrl + "/downloads/shards");
@@ -179,9 +179,7 @@ namespace ShardControl.Tests {
             List<string> texts = new List<string>();
             WithDialogs(delegate(Form box) {
                 texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
-                foreach (Control button in box.Controls) {
-                    if (button is Button && ((Button)button).DialogResult == answer) ((Button)button).PerformClick();
-                }
+                box.DialogResult = answer;
             }, action);
             return texts;
         }
