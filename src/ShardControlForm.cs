@@ -393,7 +393,7 @@ namespace CynoVik.Shard {
             outer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 64));
             outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 330));
-            outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 96));
+            outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 120));
             outer.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             page.Controls.Add(outer);
 
@@ -546,7 +546,7 @@ namespace CynoVik.Shard {
             outer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 64));
             outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 350));
-            outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 96));
+            outer.RowStyles.Add(new RowStyle(SizeType.Absolute, 120));
             outer.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             page.Controls.Add(outer);
 

@@ -23,7 +23,10 @@ namespace ShardControl.Tests {
                 panel.Set("apiKeyExpiryBox", "30");
                 panel.Get<Dictionary<string, CheckBox>>("apiScopeChecks")["write:nets"].Checked = true;
                 Assert.StartsWith("Key created.", panel.After("apiKeyStatusLabel", () => panel.Click("Create API Key", 1)));
-                Assert.True(panel.Get<Panel>("apiKeySecretPanel").Visible);
+                Panel secret = panel.Get<Panel>("apiKeySecretPanel");
+                Button copy = Ui.Find<Button>(secret, "Copy Key");
+                Assert.True(secret.Visible);
+                Assert.InRange(copy.Bottom, 1, copy.Parent.ClientSize.Height);
                 Assert.Equal(43, panel.Text("apiKeySecretBox").Length);
                 Assert.Equal("", panel.Text("apiKeyNameBox"));
                 ListView list = panel.Get<ListView>("apiKeyList");

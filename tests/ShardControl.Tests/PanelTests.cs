@@ -30,6 +30,8 @@ namespace ShardControl.Tests {
                 Assert.Equal("9000", panel.Text("portBox"));
                 Assert.Equal(runtime, panel.Text("rootBox"));
                 Assert.Equal("/opt/node/bin/node", panel.Text("nodePathBox"));
+                TextBox node = panel.Get<TextBox>("nodePathBox");
+                Assert.InRange(node.Bottom, 1, node.Parent.ClientSize.Height);
                 Assert.Equal("Shard v2.3.4", panel.Text("shardVersionLabel"));
             }
         }
