@@ -17,7 +17,7 @@ namespace ShardControl.Tests {
 
         public InstallTests() {
             string fake = Ui.TempFolder();
-            File.WriteAllText(Path.Combine(fake, "pwsh"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + started + "\n");
+            File.WriteAllText(Path.Combine(fake, "pwsh"), "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + started + ".part && mv " + started + ".part " + started + "\n");
             Process.Start("chmod", "+x " + Path.Combine(fake, "pwsh")).WaitForExit();
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Ui.RepoRoot, "stubs", "bin") + ":" + fake + ":" + path);
         }

@@ -68,6 +68,7 @@ namespace ShardControl.Tests {
         public void Dispose() {
             if (!Form.IsDisposed) Form.Close();
             Ui.Pump(50);
+            try { Directory.Delete(DataHome, true); } catch (IOException) { }
         }
     }
 
@@ -106,6 +107,7 @@ namespace ShardControl.Tests {
 
         public void Dispose() {
             try { process.Kill(); } catch { }
+            Directory.Delete(Channel, true);
         }
     }
 
