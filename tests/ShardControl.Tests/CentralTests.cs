@@ -8,10 +8,6 @@ using Xunit;
 namespace ShardControl.Tests {
     /// <summary>Jobs 3, 9, 11 and 12 against the central backend stand-in from stubs/central.</summary>
     public class CentralTests {
-        private static string[] Row(ListView list, int index) {
-            return list.Items[index].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
-        }
-
         [Fact]
         public void ApiKeysAreCreatedShownOnceListedRevokedAndDeleted() {
             using (Central central = new Central())
@@ -31,11 +27,11 @@ namespace ShardControl.Tests {
                 Assert.Equal("", panel.Text("apiKeyNameBox"));
                 ListView list = panel.Get<ListView>("apiKeyList");
                 Assert.Equal(new[] { "status bot", "read:status, read:roster, read:assignments, write:nets", "active",
-                    DateTime.UtcNow.ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"), "never" }, Row(list, 0));
+                    DateTime.UtcNow.ToString("yyyy-MM-dd"), DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd"), "never" }, Ui.Row(list, 0));
 
                 list.Items[0].Selected = true;
                 Assert.Equal("Key revoked.", panel.After("apiKeyStatusLabel", () => Ui.Answering(DialogResult.Yes, () => panel.Click("Revoke Selected", 1))));
-                Assert.Equal("revoked", Row(list, 0)[2]);
+                Assert.Equal("revoked", Ui.Row(list, 0)[2]);
 
                 list.Items[0].Selected = true;
                 Assert.Equal("Key deleted from list.", panel.After("apiKeyStatusLabel", () => Ui.Answering(DialogResult.Yes, () => panel.Click("Delete Revoked", 1))));
@@ -57,7 +53,7 @@ namespace ShardControl.Tests {
                 Assert.StartsWith("Service key created.", panel.After("serviceKeyStatusLabel", () => panel.Click("Create Service Key", 2)));
                 Assert.StartsWith("scsk_", panel.Text("serviceKeySecretBox"));
                 ListView list = panel.Get<ListView>("serviceKeyList");
-                Assert.Equal(new[] { "recorder", "listen:voice, read:status, read:assignments", "active", "203.0.113.7, 198.51.100.2" }, Row(list, 0).Take(4));
+                Assert.Equal(new[] { "recorder", "listen:voice, read:status, read:assignments", "active", "203.0.113.7, 198.51.100.2" }, Ui.Row(list, 0).Take(4));
 
                 list.Items[0].Selected = true;
                 Assert.Equal("Revoke the key before deleting it.", panel.After("serviceKeyStatusLabel", () => Ui.Answering(DialogResult.Yes, () => panel.Click("Delete Revoked", 2))));

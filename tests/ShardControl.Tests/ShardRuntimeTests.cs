@@ -78,9 +78,9 @@ namespace ShardControl.Tests {
                 Ui.WaitFor(() => panel.Text("summaryLabel").Contains("sockets: 2"), "the operators");
                 Assert.Equal("Serving CynoVik Dedicated Shard | sockets: 2 | UDP in/out/drop: 50/60/3", panel.Text("summaryLabel"));
                 ListView list = panel.Get<ListView>("userList");
-                Assert.Equal(new[] {
-                    "Ann|yes|udp|ops, air|50|60|3",
-                    "Bob|no|ws||7|8|4" }, list.Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
+                Assert.Equal(2, list.Items.Count);
+                Assert.Equal(new[] { "Ann", "yes", "udp", "ops, air", "50", "60", "3" }, Ui.Row(list, 0));
+                Assert.Equal(new[] { "Bob", "no", "ws", "", "7", "8", "4" }, Ui.Row(list, 1));
             }
         }
 

@@ -148,6 +148,12 @@ namespace ShardControl.Tests {
             return null;
         }
 
+        public static string[] Row(ListView list, int index) {
+            List<string> texts = new List<string>();
+            foreach (ListViewItem.ListViewSubItem sub in list.Items[index].SubItems) texts.Add(sub.Text);
+            return texts.ToArray();
+        }
+
         public static List<Form> OpenForms() {
             List<Form> list = new List<Form>();
             foreach (Form form in Application.OpenForms) list.Add(form);
