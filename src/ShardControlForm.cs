@@ -757,7 +757,7 @@ namespace CynoVik.Shard {
             int parsed;
             if (int.TryParse(apiKeyExpiryBox.Text.Trim(), out parsed) && parsed > 0) days = parsed;
 
-            string body = "{" + Quote("name") + ":" + Quote(name) + "," + Quote("expiresDays") + ":" + days + "," +
+            string body = "{" + Quote("name") + ":" + Quote(name.Replace("\\", "\\\\")) + "," + Quote("expiresDays") + ":" + days + "," +
                 Quote("scopes") + ":[" + JoinQuoted(selected) + "]}";
             HideApiKeySecret("");
             RunApiRequest(delegate { return CentralRequest("POST", "/api/shards/owner-keys/host", body); },
@@ -822,7 +822,7 @@ namespace CynoVik.Shard {
             // An empty allow-list is sent as an empty array.
             List<string> ipAllow = ParseCsv(serviceKeyIpAllowBox == null ? "" : serviceKeyIpAllowBox.Text);
 
-            string body = "{" + Quote("name") + ":" + Quote(name) + "," + Quote("expiresDays") + ":" + days + "," +
+            string body = "{" + Quote("name") + ":" + Quote(name.Replace("\\", "\\\\")) + "," + Quote("expiresDays") + ":" + days + "," +
                 Quote("scopes") + ":[" + JoinQuoted(selected) + "]," + Quote("ipAllow") + ":[" + JoinQuoted(ipAllow) + "]}";
             // Clears any secret still on screen from an earlier create, on either tab, before the
             // new request starts.
@@ -1169,7 +1169,7 @@ namespace CynoVik.Shard {
 
         private static string JoinQuoted(List<string> values) {
             List<string> quoted = new List<string>();
-            foreach (string value in values) quoted.Add(Quote(value));
+            foreach (string value in values) quoted.Add(Quote(value.Replace("\\", "\\\\")));
             return string.Join(",", quoted.ToArray());
         }
 
@@ -1693,7 +1693,14 @@ namespace CynoVik.Shard {
                     }
                 }));
             };
-            shardProcess.Start();
+            try {
+                shardProcess.Start();
+            } catch (Exception ex) {
+                // An unstarted process must not stay in the field: HasExited throws for it.
+                shardProcess = null;
+                MessageBox.Show("Could not start the shard runtime: " + ex.Message, "MivaTor");
+                return;
+            }
             // The asynchronous reads can only begin after Start. They deliver each line on a
             // background thread, and AppendLog marshals it to the UI.
             shardProcess.BeginOutputReadLine();

@@ -48,6 +48,11 @@ namespace ShardControl.Tests {
                     Ui.Answering(DialogResult.OK, () => panel.Click("Start Shard")));
                 panel.Set("rootBox", Path.Combine(Ui.RepoRoot, "stubs"));
                 Assert.Equal(new[] { "Shard token and public address are required." }, Ui.Answering(DialogResult.OK, () => panel.Click("Start Shard")));
+                panel.Set("tokenBox", "token");
+                panel.Set("nodePathBox", Path.Combine(Ui.TempFolder(), "node"));
+                for (int click = 0; click < 2; click++) {
+                    Assert.StartsWith("Could not start the shard runtime: ", Assert.Single(Ui.Answering(DialogResult.OK, () => panel.Click("Start Shard"))));
+                }
                 Assert.Equal("OFFLINE", panel.Text("statusLabel"));
             }
 
