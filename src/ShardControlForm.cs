@@ -2144,10 +2144,12 @@ namespace CynoVik.Shard {
         /// A read-only TextBox styled to look like a button. Clicking it opens the popped-out log.
         /// </summary>
         private Control LogPopoutButton() {
+            Color idle = Color.FromArgb(34, 48, 64);
+            Color hover = Color.FromArgb(43, 61, 82);
             TextBox button = new TextBox {
                 Dock = DockStyle.Fill,
                 Text = "Popout",
-                BackColor = Color.FromArgb(34, 48, 64),
+                BackColor = idle,
                 ForeColor = Color.White,
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold),
                 Margin = new Padding(8, 3, 0, 3),
@@ -2158,8 +2160,6 @@ namespace CynoVik.Shard {
                 TabStop = false,
                 TextAlign = HorizontalAlignment.Center
             };
-            Color idle = Color.FromArgb(34, 48, 64);
-            Color hover = Color.FromArgb(43, 61, 82);
             button.Click += delegate { PopOutLog(); };
             button.MouseEnter += delegate { button.BackColor = hover; };
             button.MouseLeave += delegate { button.BackColor = idle; };
