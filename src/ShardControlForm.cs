@@ -458,8 +458,7 @@ namespace CynoVik.Shard {
             apiKeyExpiryBox = FlowField(120, "365");
             apiKeyExpiryBox.Dock = DockStyle.Fill;
             nameRow.Controls.Add(apiKeyExpiryBox, 3, 0);
-            var createButton = Button("Create API Key", delegate { CreateApiKey(); });
-            nameRow.Controls.Add(createButton, 4, 0);
+            nameRow.Controls.Add(Button("Create API Key", delegate { CreateApiKey(); }), 4, 0);
             createCard.Controls.Add(nameRow, 0, 2);
 
             apiKeySecretPanel = new Panel {
@@ -943,8 +942,8 @@ namespace CynoVik.Shard {
                 // "HTTP 403".
                 HttpWebResponse failed = ex.Response as HttpWebResponse;
                 if (failed != null) {
-                    using (HttpWebResponse errorResponse = failed)
-                    using (Stream stream = errorResponse.GetResponseStream())
+                    using (failed)
+                    using (Stream stream = failed.GetResponseStream())
                     using (StreamReader reader = new StreamReader(stream, Encoding.UTF8)) {
                         string body = reader.ReadToEnd();
                         string serverMessage = ExtractError(body);
@@ -1832,8 +1831,7 @@ namespace CynoVik.Shard {
 
             userList.BeginUpdate();
             userList.Items.Clear();
-            object usersValue = Get(root, "users");
-            object[] users = usersValue as object[];
+            object[] users = Get(root, "users") as object[];
             if (users != null) {
                 foreach (object userObj in users) {
                     Dictionary<string, object> user = userObj as Dictionary<string, object>;
