@@ -42,7 +42,7 @@ namespace CynoVik.Shard {
         private ListView userList;
         private Process shardProcess;
         private System.Windows.Forms.Timer refreshTimer;
-        private System.Windows.Forms.Timer apiKeySecretHideTimer;
+        private System.Windows.Forms.Timer keySecretHideTimer;
         private System.Windows.Forms.Timer shardUpdateTimer;
         private int debugRefreshInFlight;
         private int shardUpdateRequestInFlight;
@@ -59,7 +59,7 @@ namespace CynoVik.Shard {
         private Panel apiKeySecretPanel;
         private Label apiKeyStatusLabel;
         private ListView apiKeyList;
-        private int apiKeyRequestInFlight;
+        private int keyRequestInFlight;
         private readonly Dictionary<string, CheckBox> apiScopeChecks = new Dictionary<string, CheckBox>();
         private TextBox serviceKeyNameBox;
         private TextBox serviceKeyExpiryBox;
@@ -106,10 +106,10 @@ namespace CynoVik.Shard {
             refreshTimer.Tick += delegate { RefreshDebug(); };
             refreshTimer.Start();
 
-            apiKeySecretHideTimer = new System.Windows.Forms.Timer();
-            apiKeySecretHideTimer.Interval = 30000;
+            keySecretHideTimer = new System.Windows.Forms.Timer();
+            keySecretHideTimer.Interval = 30000;
             // This timer is started only when a secret is shown.
-            apiKeySecretHideTimer.Tick += delegate { HideApiKeySecret("API key hidden after 30 seconds."); };
+            keySecretHideTimer.Tick += delegate { HideKeySecrets("API key hidden after 30 seconds."); };
 
             shardUpdateTimer = new System.Windows.Forms.Timer();
             // 6 × 60 × 60 × 1000 = 21,600,000 ms, which is one check every six hours. Each check
@@ -133,7 +133,7 @@ namespace CynoVik.Shard {
         protected override void OnFormClosing(FormClosingEventArgs e) {
             SaveSettings();
             StopShard(false);
-            if (apiKeySecretHideTimer != null) apiKeySecretHideTimer.Stop();
+            if (keySecretHideTimer != null) keySecretHideTimer.Stop();
             if (shardUpdateTimer != null) shardUpdateTimer.Stop();
             base.OnFormClosing(e);
         }
@@ -758,7 +758,7 @@ namespace CynoVik.Shard {
 
             string body = "{" + Quote("name") + ":" + Quote(name.Replace("\\", "\\\\")) + "," + Quote("expiresDays") + ":" + days + "," +
                 Quote("scopes") + ":[" + JoinQuoted(selected) + "]}";
-            HideApiKeySecret("");
+            HideKeySecrets("");
             RunApiRequest(delegate { return CentralRequest("POST", "/api/shards/owner-keys/host", body); },
                 delegate(Dictionary<string, object> result) { ShowCreatedKey(result); }, "Creating key...");
         }
@@ -825,7 +825,7 @@ namespace CynoVik.Shard {
                 Quote("scopes") + ":[" + JoinQuoted(selected) + "]," + Quote("ipAllow") + ":[" + JoinQuoted(ipAllow) + "]}";
             // Clears any secret still on screen from an earlier create, on either tab, before the
             // new request starts.
-            HideApiKeySecret("");
+            HideKeySecrets("");
             RunApiRequest(delegate { return CentralRequest("POST", "/api/shards/service-keys/host", body); },
                 delegate(Dictionary<string, object> result) { ShowCreatedServiceKey(result); }, "Creating service key...");
         }
@@ -861,7 +861,7 @@ namespace CynoVik.Shard {
         private void RunApiRequest(Func<string> work, Action<Dictionary<string, object>> onSuccess, string busyMessage) {
             // API-key and service-key requests share this single flag. A click on either tab is
             // ignored while any key request is still in flight, and no status message is shown.
-            if (Interlocked.Exchange(ref apiKeyRequestInFlight, 1) == 1) return;
+            if (Interlocked.Exchange(ref keyRequestInFlight, 1) == 1) return;
             SetActiveKeyStatus(busyMessage, muted);
             ThreadPool.QueueUserWorkItem(delegate {
                 string json = null;
@@ -886,7 +886,7 @@ namespace CynoVik.Shard {
                     if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(delegate {
                         // The flag is cleared before onSuccess runs, so a callback that throws
                         // still leaves later requests possible.
-                        Interlocked.Exchange(ref apiKeyRequestInFlight, 0);
+                        Interlocked.Exchange(ref keyRequestInFlight, 0);
                         // Busy and failure messages go to whichever tab is selected when they are
                         // shown, not the tab that started the request. Success callbacks write to
                         // their own tab directly.
@@ -894,7 +894,7 @@ namespace CynoVik.Shard {
                     }));
                     return;
                 } catch { /* form may be closing */ }
-                Interlocked.Exchange(ref apiKeyRequestInFlight, 0);
+                Interlocked.Exchange(ref keyRequestInFlight, 0);
             });
         }
 
@@ -1058,29 +1058,29 @@ namespace CynoVik.Shard {
         }
 
         /// <summary>
-        /// Both tabs share apiKeySecretHideTimer. Showing a secret on either tab restarts one 30
+        /// Both tabs share keySecretHideTimer. Showing a secret on either tab restarts one 30
         /// second window, and when it fires, both panels are cleared.
         /// </summary>
         private void ShowApiKeySecret(string secret) {
-            if (apiKeySecretHideTimer != null) apiKeySecretHideTimer.Stop();
+            if (keySecretHideTimer != null) keySecretHideTimer.Stop();
             if (apiKeySecretBox != null) apiKeySecretBox.Text = secret ?? "";
             if (apiKeySecretPanel != null) apiKeySecretPanel.Visible = !string.IsNullOrEmpty(secret);
-            if (!string.IsNullOrEmpty(secret) && apiKeySecretHideTimer != null) apiKeySecretHideTimer.Start();
+            if (!string.IsNullOrEmpty(secret) && keySecretHideTimer != null) keySecretHideTimer.Start();
         }
 
         private void ShowServiceKeySecret(string secret) {
-            if (apiKeySecretHideTimer != null) apiKeySecretHideTimer.Stop();
+            if (keySecretHideTimer != null) keySecretHideTimer.Stop();
             if (serviceKeySecretBox != null) serviceKeySecretBox.Text = secret ?? "";
             if (serviceKeySecretPanel != null) serviceKeySecretPanel.Visible = !string.IsNullOrEmpty(secret);
-            if (!string.IsNullOrEmpty(secret) && apiKeySecretHideTimer != null) apiKeySecretHideTimer.Start();
+            if (!string.IsNullOrEmpty(secret) && keySecretHideTimer != null) keySecretHideTimer.Start();
         }
 
         /// <summary>
         /// Clears both secret panels at once. An empty statusMessage leaves both status labels as
         /// they are.
         /// </summary>
-        private void HideApiKeySecret(string statusMessage) {
-            if (apiKeySecretHideTimer != null) apiKeySecretHideTimer.Stop();
+        private void HideKeySecrets(string statusMessage) {
+            if (keySecretHideTimer != null) keySecretHideTimer.Stop();
             if (apiKeySecretBox != null) apiKeySecretBox.Text = "";
             if (apiKeySecretPanel != null) apiKeySecretPanel.Visible = false;
             if (serviceKeySecretBox != null) serviceKeySecretBox.Text = "";
